@@ -28,7 +28,6 @@ using Windows.ApplicationModel.Resources;
 using Windows.Foundation.Collections;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.UI.ViewManagement;
 using Windows.Foundation;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
