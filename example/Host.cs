@@ -58,7 +58,7 @@ namespace MIRIVO.Bg.NetworkBooster.Example
 			Received.Enqueue(message);
 			if (message.Key == "NetworkBooster.GetModeRequest")
 			{
-				args.Request.SendResponseAsync(CryptographyHelper.EncryptCommand("NetworkBooster.GetModeResult", NetworkBoosterStorageDataHelper.NetworkBoosterMode, _backgroundKeys.ToXmlString(false)));
+				_ = args.Request.SendResponseAsync(CryptographyHelper.EncryptCommand("NetworkBooster.GetModeResult", NetworkBoosterStorageDataHelper.NetworkBoosterMode, _backgroundKeys.ToXmlString(false)));
 			}
 		}
 	}
