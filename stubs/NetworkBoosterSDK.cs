@@ -72,7 +72,7 @@ namespace Ixvevo.Bridge.Client.SDKs.NetworkBoosterSDK
 
 				var names = mode == 0 ? new List<string>() : new[] { _topProcess }.Where(name => name != null).Concat(_autoHighPriorityProcesses).ToList();
 				Print($"app list of mode {mode}: " + string.Join(", ", names));
-				return Task.FromResult(names.Select((name, index) => new AppPriority { Name = name, Priority = index == 0 && name == _topProcess ? 0 : 1 }).ToList());
+				return Task.FromResult(names.Select(name => new AppPriority { Name = name, Priority = name == _topProcess ? 0 : 1 }).ToList());
 			}
 		}
 

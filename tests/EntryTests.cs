@@ -98,6 +98,7 @@ namespace MIRIVO.Bg.NetworkBooster.Tests
 			var name = Front("sleep", "60");
 			Assert.Throws<HsaClientException>(() => NetworkBoosterHelper.GetAppList(1).Result);
 			_host.Send("NetworkBooster.SetModeRequest", "Auto");
+			Assert.NotEmpty(NetworkBoosterHelper.GetAppList(1).Result);
 			Assert.True(Until(() => Top() == name));
 		}
 
