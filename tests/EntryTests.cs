@@ -1,6 +1,5 @@
 using Ixvevo.Bridge.Client.Exceptions;
 using Ixvevo.Bridge.Client.SDKs.NetworkBoosterSDK;
-using MIRIVO.Bg.NetworkBooster;
 using MIRIVO.Bg.NetworkBooster.Example;
 using MIRIVO.Cross.CommonDataLoader;
 using MIRIVO.Cross.CommonLib;
