@@ -1,6 +1,7 @@
 using MIRIVO.Bg.BackgroundBasic;
 using MIRIVO.Cross.CommonLib;
 using MIRIVO.Cross.CommonLib.AppData;
+using Microsoft.Win32;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -43,6 +44,10 @@ namespace MIRIVO.Bg.NetworkBooster.Example
 			var response = DesktopEnd.SendMessageAsync(CryptographyHelper.EncryptCommand(command, value, _backgroundKeys.ToXmlString(false))).AsTask().Result;
 			return response.Message?.Count > 0 ? CryptographyHelper.DecryptCommand(response.Message, _desktopKeys.ToXmlString(true)) : (KeyValuePair<string, string>?)null;
 		}
+
+		/// <summary>Writes the device's feature-byte string, where the firmware leaves it.</summary>
+		public static void SetFeatureByte(string text) =>
+			Registry.SetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS", "FeatureByte", text);
 
 		/// <summary>The desktop app goes away: it provides the app service no more, and its end closes.</summary>
 		public void Stop()

@@ -1,7 +1,6 @@
 using MIRIVO.Cross.CommonLib;
 using System;
 using System.Collections.Generic;
-using Microsoft.Win32;
 using Win32;
 using Windows.Storage;
 
@@ -64,7 +63,7 @@ namespace MIRIVO.Bg.NetworkBooster.Example
 					}
 					else if (words[0] == "feature")
 					{
-						Registry.SetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS", "FeatureByte", argument);
+						Host.SetFeatureByte(argument);
 					}
 					else if (words[0] == "load")
 					{

@@ -3,7 +3,6 @@ using Ixvevo.Bridge.Client.SDKs.NetworkBoosterSDK;
 using MIRIVO.Bg.NetworkBooster.Example;
 using MIRIVO.Cross.CommonDataLoader;
 using MIRIVO.Cross.CommonLib;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -23,7 +22,6 @@ namespace MIRIVO.Bg.NetworkBooster.Tests
 	/// </summary>
 	public sealed class EntryTests : IDisposable
 	{
-		private const string _bios = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
 		private const string _matchedDriver = "3.13.0727.2022";
 		private readonly List<Entry> _entries = new List<Entry>();
 		private readonly List<Process> _processes = new List<Process>();
@@ -35,7 +33,7 @@ namespace MIRIVO.Bg.NetworkBooster.Tests
 			Set("DriverVer", _matchedDriver);
 			Set("NetworkBoosterMode", "Auto");
 			Set("HighlightRecord.NetworkBooster", true);
-			Registry.SetValue(_bios, "FeatureByte", "kF");
+			Host.SetFeatureByte("kF");
 			ToastNotificationManager.History.RemoveGroup("Plugin");
 			User32.SetForegroundWindow(IntPtr.Zero);
 			NetworkBoosterHelper.Initial().Wait();
@@ -56,12 +54,12 @@ namespace MIRIVO.Bg.NetworkBooster.Tests
 			Set("DriverVer", "3.13.0727.2023");
 			Load();
 			Set("DriverVer", _matchedDriver);
-			Registry.SetValue(_bios, "FeatureByte", "kE");
+			Host.SetFeatureByte("kE");
 			Load();
 			var name = Front("sleep", "60");
 			Assert.False(Until(() => Top() == name, 4000));
 
-			Registry.SetValue(_bios, "FeatureByte", "aBkFcD");
+			Host.SetFeatureByte("aBkFcD");
 			Load();
 			var autoHighPriority = NetworkBoosterHelper.GetAppList(1).Result.Where(app => app.Priority > 0).Select(app => app.Name);
 			Assert.Equal(JsonHelper.JsonLoader<List<string>>("MIRIVO.Cross.CommonDataLoader.NetworkBooster.AutoHighPriorityProcessName.json"), autoHighPriority);
