@@ -359,10 +359,13 @@ namespace MIRIVO.Bg.NetworkBooster
 					{
 						try
 						{
-							if (_initNetworkBooster != true)
+							lock (_lockCurrentMode)
 							{
-								var initRes = await NetworkBoosterHelper.Initial();
-								_initNetworkBooster = initRes == 0;
+								if (_initNetworkBooster != true)
+								{
+									var initRes = NetworkBoosterHelper.Initial().GetAwaiter().GetResult();
+									_initNetworkBooster = initRes == 0;
+								}
 							}
 							if (_initNetworkBooster)
 							{
@@ -521,23 +524,30 @@ namespace MIRIVO.Bg.NetworkBooster
 								{
 									try
 									{
-										_lastForegroundAppName = currentForegroundAppName;
-										if (_initNetworkBooster == false)
+										// Init is checked and run under the lock that the request
+										// handlers hold for theirs, so only one runs at a time.
+										lock (_lockCurrentMode)
 										{
-											var initRes = await NetworkBoosterHelper.Initial();
-											_initNetworkBooster = initRes == 0;
+											if (_initNetworkBooster == false)
+											{
+												var initRes = NetworkBoosterHelper.Initial().GetAwaiter().GetResult();
+												_initNetworkBooster = initRes == 0;
+											}
 										}
 
 										if (_initNetworkBooster)
 										{
-											// SetTopProcess is given up to 3000 ms; the log line
-											// below runs even when the delay wins the race.
+											// SetTopProcess is given up to 3000 ms; unless it fails,
+											// the name is kept and the log line below runs, even when
+											// the delay wins the race.
 											var x = await Task.WhenAny(new[]
 											{
 											NetworkBoosterHelper.SetTopProcess(
-												name: _lastForegroundAppName),
+												name: currentForegroundAppName),
 											Task.Delay(millisecondsDelay: _taskTimeout),
 										});
+											await x;
+											_lastForegroundAppName = currentForegroundAppName;
 											BgLoggingHelper.Log("Set " + _lastForegroundAppName + " as top priority", LoggingLevel.Verbose);
 
 											// Balance is passed here whatever the current mode is.
@@ -853,13 +863,15 @@ namespace MIRIVO.Bg.NetworkBooster
 		}
 
 		/// <summary>
-		/// After a driver client error the RPC connection is closed and other modules are told the
-		/// socket bind failed though the driver was installed.
+		/// After a driver client error the RPC connection is closed, so the next call inits the
+		/// driver again, and other modules are told the socket bind failed though the driver was
+		/// installed.
 		/// </summary>
 		private void HsaExceptionHandler(HsaClientException hsaEx)
 		{
 			BgLoggingHelper.Log($"{hsaEx}", LoggingLevel.Error);
 			NetworkBoosterHelper.CloseRPCConnection();
+			_initNetworkBooster = false;
 			_obs.Publish(eventName: CrossModulesObserver.CrossModulesObserverEvent.BindedSocketFailedButNetworkBoosterDriverWasInstalled);
 		}
 

@@ -73,6 +73,9 @@ namespace MIRIVO.Bg.NetworkBooster.Tests
 			Assert.True(Until(() => Top() == first));
 			var second = Front("tail", "-f /dev/null");
 			Assert.True(Until(() => Top() == second));
+			NetworkBoosterHelper.CloseRPCConnection();
+			Front("sleep", "60");
+			Assert.True(Until(() => Top() == first));
 		}
 
 		[Fact]
