@@ -25,7 +25,6 @@ using System.Threading.Tasks;
 using System.Timers;
 using Windows.ApplicationModel.AppService;
 using Windows.ApplicationModel.Resources;
-using Windows.Foundation.Collections;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Windows.Foundation;
@@ -383,7 +382,7 @@ namespace MIRIVO.Bg.NetworkBooster
 								// modes.
 								if (_currentMode != NetworkBoosterMode.Auto)
 								{
-									var appList = await NetworkBoosterHelper.GetAppList(mode: (int)mode);
+									await NetworkBoosterHelper.GetAppList(mode: (int)mode);
 								}
 							}
 						}
@@ -614,7 +613,7 @@ namespace MIRIVO.Bg.NetworkBooster
 				{
 					// If parsing fails, TryParse sets the out value to the default enum value, so
 					// the earlier Off is not kept.
-					Enum.TryParse(response.Value.ToString(), out networkbooserMode);
+					Enum.TryParse(response.Value, out networkbooserMode);
 					return networkbooserMode;
 				}
 			}
@@ -652,7 +651,7 @@ namespace MIRIVO.Bg.NetworkBooster
 								_initNetworkBooster = initRes == 0;
 								if (_initNetworkBooster)
 								{
-									var appList = await NetworkBoosterHelper.GetAppList(
+									await NetworkBoosterHelper.GetAppList(
 										mode: (int)_currentMode);
 								}
 							}
@@ -725,9 +724,7 @@ namespace MIRIVO.Bg.NetworkBooster
 		{
 			try
 			{
-				var message = new ValueSet();
 				var status = success ? "Success" : "Failed";
-				message.Add("NetworkBooster.GetIconResult", status);
 				Console.ForegroundColor = success ? ConsoleColor.White : ConsoleColor.Red;
 				BgLoggingHelper.Log("NetworkBooster.GetIconResult" + " " + status + " => " + value, LoggingLevel.Verbose);
 
@@ -801,7 +798,7 @@ namespace MIRIVO.Bg.NetworkBooster
 									_initNetworkBooster = initRes == 0;
 									if (_initNetworkBooster)
 									{
-										var appList = await NetworkBoosterHelper.GetAppList(
+										await NetworkBoosterHelper.GetAppList(
 											mode: (int)_currentMode);
 									}
 								}
