@@ -60,7 +60,7 @@ namespace MIRIVO.Bg.CommonLib
 
 				var size = smallIcon ? 16 : icon.Width;
 				var source = Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromWidthAndHeight(size, size));
-				return grayscale ? new FormatConvertedBitmap(source, PixelFormats.Gray8, null, 0) : (ImageSource)source;
+				return grayscale ? new FormatConvertedBitmap(source, PixelFormats.Gray8, null, 0) : source;
 			}
 		}
 	}

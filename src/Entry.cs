@@ -27,7 +27,6 @@ using Windows.ApplicationModel.AppService;
 using Windows.ApplicationModel.Resources;
 using Windows.Storage;
 using Windows.Storage.Streams;
-using Windows.Foundation;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ElapsedEventArgs = System.Timers.ElapsedEventArgs;
@@ -181,7 +180,7 @@ namespace MIRIVO.Bg.NetworkBooster
 				{
 					// Only one monitor thread is ever created; a second call does nothing while
 					// the field is set.
-					_networkBoosterFocusWindowMonitorThread = new Thread(new ParameterizedThreadStart(SendTopProiority));
+					_networkBoosterFocusWindowMonitorThread = new Thread(SendTopProiority);
 					_networkBoosterFocusWindowMonitorThread.IsBackground = true;
 					_networkBoosterFocusWindowMonitorThread.Start(appDetect);
 				}
@@ -436,9 +435,9 @@ namespace MIRIVO.Bg.NetworkBooster
 						// The response is sent without waiting; the empty Completed handler
 						// ignores the send status.
 						var result = args.Request.SendResponseAsync(msg);
-						result.Completed += new AsyncOperationCompletedHandler<AppServiceResponseStatus>((IAsyncOperation<AppServiceResponseStatus> asyncInfo, AsyncStatus asyncStatus) =>
+						result.Completed += (asyncInfo, asyncStatus) =>
 						{
-						});
+						};
 						break;
 					default:
 						break;
@@ -513,7 +512,7 @@ namespace MIRIVO.Bg.NetworkBooster
 										BgLoggingHelper.Log(
 											$"{ex}",
 											LoggingLevel.Information);
-									};
+									}
 								}).Wait(_taskTimeout);
 							}
 							else if (_lastForegroundAppName != currentForegroundAppName)
@@ -561,7 +560,7 @@ namespace MIRIVO.Bg.NetworkBooster
 									catch (Exception ex)
 									{
 										BgLoggingHelper.Log($"Set {ex} failed", LoggingLevel.Error);
-									};
+									}
 								}).Wait();
 							}
 
@@ -595,7 +594,7 @@ namespace MIRIVO.Bg.NetworkBooster
 			catch (Exception ex)
 			{
 				BgLoggingHelper.Log($"{ex}", LoggingLevel.Verbose);
-			};
+			}
 		}
 		private async Task<NetworkBoosterMode> QueryNetworkBoosterMode()
 		{
@@ -662,7 +661,7 @@ namespace MIRIVO.Bg.NetworkBooster
 							catch (Exception ex)
 							{
 								BgLoggingHelper.Log($"{ex}", LoggingLevel.Verbose);
-							};
+							}
 						}).Wait(_taskTimeout);
 					}
 				}
@@ -729,9 +728,9 @@ namespace MIRIVO.Bg.NetworkBooster
 				BgLoggingHelper.Log("NetworkBooster.GetIconResult" + " " + status + " => " + value, LoggingLevel.Verbose);
 
 				var result = args.Request.SendResponseAsync(CryptographyHelper.EncryptCommand("NetworkBooster.GetIconResult", status, _publicKey));
-				result.Completed += new AsyncOperationCompletedHandler<AppServiceResponseStatus>((IAsyncOperation<AppServiceResponseStatus> asyncInfo, AsyncStatus asyncStatus) =>
+				result.Completed += (asyncInfo, asyncStatus) =>
 				{
-				});
+				};
 			}
 			catch (Exception e)
 			{
@@ -772,7 +771,7 @@ namespace MIRIVO.Bg.NetworkBooster
 			}
 			catch (Exception ex)
 			{
-				BgLoggingHelper.Log((string.Format("{0}", ex)), LoggingLevel.Error);
+				BgLoggingHelper.Log(string.Format("{0}", ex), LoggingLevel.Error);
 			}
 		}
 
@@ -809,7 +808,7 @@ namespace MIRIVO.Bg.NetworkBooster
 								catch (Exception ex)
 								{
 									BgLoggingHelper.Log($"{ex}", LoggingLevel.Verbose);
-								};
+								}
 							}).Wait(_taskTimeout);
 						}
 						this._updateInfoDuration = _updateInfoDurationForBackground;
