@@ -538,13 +538,13 @@ namespace MIRIVO.Bg.NetworkBooster
 											// SetTopProcess is given up to 3000 ms; unless it fails,
 											// the name is kept and the log line below runs, even when
 											// the delay wins the race.
-											var x = await Task.WhenAny(new[]
+											var firstFinished = await Task.WhenAny(new[]
 											{
 											NetworkBoosterHelper.SetTopProcess(
 												name: currentForegroundAppName),
 											Task.Delay(millisecondsDelay: _taskTimeout),
 										});
-											await x;
+											await firstFinished;
 											_lastForegroundAppName = currentForegroundAppName;
 											BgLoggingHelper.Log("Set " + _lastForegroundAppName + " as top priority", LoggingLevel.Verbose);
 
@@ -600,7 +600,7 @@ namespace MIRIVO.Bg.NetworkBooster
 		{
 			// Off is returned when the send fails, the reply key is wrong or the value does not
 			// parse, so callers skip driver init in those cases.
-			var networkbooserMode = NetworkBoosterMode.Off;
+			var networkBoosterMode = NetworkBoosterMode.Off;
 
 			try
 			{
@@ -612,8 +612,8 @@ namespace MIRIVO.Bg.NetworkBooster
 				{
 					// If parsing fails, TryParse sets the out value to the default enum value, so
 					// the earlier Off is not kept.
-					Enum.TryParse(response.Value, out networkbooserMode);
-					return networkbooserMode;
+					Enum.TryParse(response.Value, out networkBoosterMode);
+					return networkBoosterMode;
 				}
 			}
 			catch (Exception ex)
@@ -621,7 +621,7 @@ namespace MIRIVO.Bg.NetworkBooster
 				BgLoggingHelper.Log($"MIRIVO.Bg.NetworkBooster.QueryNetworkBoosterMode =>" + ex, LoggingLevel.Verbose);
 			}
 
-			return networkbooserMode;
+			return networkBoosterMode;
 		}
 
 
@@ -700,14 +700,14 @@ namespace MIRIVO.Bg.NetworkBooster
 						return await imageFile.OpenAsync(FileAccessMode.ReadWrite);
 					});
 					randomTask.Wait();
-					var outputstream = randomTask.Result;
+					var randomAccessStream = randomTask.Result;
 					// The write stream wraps the WinRT stream, so the WinRT stream is disposed
 					// only after the PNG has been written.
-					using (var outputStream = outputstream.AsStreamForWrite())
+					using (var outputStream = randomAccessStream.AsStreamForWrite())
 					{
 						encoder.Save(outputStream);
 					}
-					outputstream.Dispose();
+					randomAccessStream.Dispose();
 					GetIconResponse(args, value, success: true);
 					return;
 				}
